@@ -19,7 +19,10 @@ public sealed class App : IDisposable
     public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     public readonly string Data;
     public int Port;
-    readonly Process proc;
+    public readonly Process Proc;
+    // Ce que Frame et ses processus enfants (scripts de stubs/) ont écrit.
+    readonly StringBuilder output = new StringBuilder();
+    public string Output { get { lock (output) return output.ToString(); } }
 
     static string FindRoot()
     {
@@ -49,13 +52,14 @@ public sealed class App : IDisposable
         var psi = new ProcessStartInfo(win ? exe : "mono", (win ? "" : "--debug \"" + exe + "\" ") + string.Join(" ", args.Select(a => "\"" + a + "\"")))
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
-        proc = Process.Start(psi);
-        proc.OutputDataReceived += (s, e) => { }; proc.ErrorDataReceived += (s, e) => { };
-        proc.BeginOutputReadLine(); proc.BeginErrorReadLine();
+        Proc = Process.Start(psi);
+        DataReceivedEventHandler keep = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+        Proc.OutputDataReceived += keep; Proc.ErrorDataReceived += keep;
+        Proc.BeginOutputReadLine(); Proc.BeginErrorReadLine();
         var sw = Stopwatch.StartNew();
         while (sw.Elapsed.TotalSeconds < 60)
         {
-            if (proc.HasExited) throw new Exception("Frame s'est arrêté au démarrage (" + proc.ExitCode + ")");
+            if (Proc.HasExited) throw new Exception("Frame s'est arrêté au démarrage (" + Proc.ExitCode + ")\n" + Output);
             try { Port = int.Parse(File.ReadAllText(portFile).Trim()); if (Get("/api/ping").Item1 == 200) return; } catch { }
             Thread.Sleep(200);
         }
@@ -110,12 +114,12 @@ public sealed class App : IDisposable
     public bool Quit()
     {
         try { Post("/api/quitter", null); } catch { }
-        return proc.WaitForExit(30000);
+        return Proc.WaitForExit(30000);
     }
 
     public void Dispose()
     {
-        try { if (!proc.HasExited) { Post("/api/quitter", null); if (!proc.WaitForExit(15000)) proc.Kill(); } } catch { }
+        try { if (!Proc.HasExited) { Post("/api/quitter", null); if (!Proc.WaitForExit(15000)) Proc.Kill(); } } catch { }
     }
 
     // Petite vidéo mp4 réelle (ffmpeg de Debian), de la durée voulue.
