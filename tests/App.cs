@@ -45,13 +45,14 @@ public sealed class App : IDisposable
     { Data = data; }
 
     // Démarre un exe quelconque de Frame (mode normal compris) ; le port est lu dans portFile.
-    public App(string exe, string[] args, string portFile)
+    public App(string exe, string[] args, string portFile, IDictionary<string, string> env = null)
     {
         try { File.Delete(portFile); } catch { }
         bool win = Environment.OSVersion.Platform == PlatformID.Win32NT;
         var psi = new ProcessStartInfo(win ? exe : "mono", (win ? "" : "--debug \"" + exe + "\" ") + string.Join(" ", args.Select(a => "\"" + a + "\"")))
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+        if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
         Proc = Process.Start(psi);
         DataReceivedEventHandler keep = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
         Proc.OutputDataReceived += keep; Proc.ErrorDataReceived += keep;
@@ -82,7 +83,11 @@ public sealed class App : IDisposable
     {
         var req = (HttpWebRequest)WebRequest.Create("http://localhost:" + Port + path);
         req.Method = method; req.Proxy = null; req.Timeout = 60000;
-        if (range != null) req.Headers["Range"] = range;
+        if (range != null)
+        {
+            var p = range.Substring(6).Split('-');
+            if (p[1] == "") req.AddRange(long.Parse(p[0])); else req.AddRange(long.Parse(p[0]), long.Parse(p[1]));
+        }
         if (method == "POST")
         {
             req.Headers["X-Riftplay"] = "1";
