@@ -225,6 +225,7 @@ internal static class Program
                 return l;
             }
             catch (HttpListenerException) { l.Close(); }
+            catch (SocketException) { l.Close(); }
         }
         return null;
     }
