@@ -81,7 +81,8 @@ public sealed class App : IDisposable
     public Tuple<int, byte[]> Raw(string method, string path, byte[] body, string type, string range)
     {
         var req = (HttpWebRequest)WebRequest.Create("http://localhost:" + Port + path);
-        req.Method = method; req.Proxy = null; req.Timeout = 60000;
+        // Pas de connexion gardée : le HttpListener de Mono ferme celles dont le corps reste à lire.
+        req.Method = method; req.Proxy = null; req.Timeout = 60000; req.KeepAlive = false;
         if (range != null) req.Headers["Range"] = range;
         if (method == "POST")
         {
