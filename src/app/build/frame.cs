@@ -49,6 +49,7 @@ internal static class Program
     public static string LocalDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Riftplay");
     public static string LiveUrl = "https://127.0.0.1:2999/liveclientdata/";
+    public static string DDragonUrl = "https://ddragon.leagueoflegends.com/";
     private static int basePort = 47360;
     private static string mutexName = "Local\\FenraTo.Riftplay";
 
@@ -100,6 +101,8 @@ internal static class Program
         }
         string live = Arg(args, "--live-url=");
         if (TestMode && !string.IsNullOrEmpty(live)) LiveUrl = live.EndsWith("/") ? live : live + "/";
+        string dd = Arg(args, "--ddragon-url=");
+        if (TestMode && !string.IsNullOrEmpty(dd)) DDragonUrl = dd.EndsWith("/") ? dd : dd + "/";
         if (TestMode && args.Contains("--sans-processus")) SkipProcessCheck = true;
         if (TestMode && args.Contains("--moments-forts")) ForceHighlights = true;
         if (TestMode) ObsUrlOverride = Arg(args, "--obs-url=");
