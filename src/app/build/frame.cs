@@ -224,7 +224,7 @@ internal static class Program
                 File.WriteAllText(PortFile, p.ToString(CultureInfo.InvariantCulture));
                 return l;
             }
-            catch (HttpListenerException) { l.Close(); }
+            catch (Exception e) when (e is HttpListenerException || e is SocketException) { l.Close(); }
         }
         return null;
     }
