@@ -160,4 +160,28 @@ public class ClipTests
             }
         }
     }
+
+    // Après une game enregistrée (stand-ins), --moments-forts coupe les meilleurs moments, puis le montage.
+    [Fact]
+    public void AfterAGameTheBestMomentsAndAMontageAreCut()
+    {
+        string data = App.NewDir();
+        App.InstallFfmpeg(data);
+        using (var app = new App(data, true, "--moments-forts"))
+        {
+            Assert.Equal(200, app.Post("/api/reglages", new { minFreeGb = 0, stopDelay = 1, highlightsCount = 2, highlightsMontage = true }).Item1);
+            var scenario = RecorderTests.Scenario(30);   // le double kill déplacé à la fin : deux moments distincts
+            foreach (var e in A(D(scenario["events"])["Events"]).Select(D).Where(e => (int)e["EventID"] == 2 || (int)e["EventID"] == 3)) e["EventTime"] = 27.0;
+            Stub.Game(scenario);
+            Assert.True(App.Wait(() => (bool)app.GetJson("/api/etat")["inGame"], g => g, 15));
+            string id = (string)app.GetJson("/api/etat")["current"];
+            var g = App.Wait(() => app.GetJson("/api/partie/" + id), x => A(x["clips"]).Length == 3, 90);
+            var clips = A(g["clips"]).Select(D).ToList();
+            Assert.Equal(3, clips.Count);
+            var items = A(D(g["highlights"])["items"]).Select(D).Take(2).ToList();
+            Assert.Equal(new object[] { 0, 1 }, items.Select(it => it["clip"]).OrderBy(c => c).ToArray());
+            double sum = clips.Take(2).Sum(c => App.Duration((string)c["path"]));
+            Assert.InRange(App.Duration((string)clips[2]["path"]), sum - 1, sum + 1);
+        }
+    }
 }

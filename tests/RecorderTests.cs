@@ -9,7 +9,7 @@ using Xunit;
 public class RecorderTests
 {
     // La game d'exemple de stubs/partie.json, ramenée à `seconds` (temps des événements à l'échelle).
-    static Dictionary<string, object> Scenario(double seconds, string mode = "CLASSIC")
+    internal static Dictionary<string, object> Scenario(double seconds, string mode = "CLASSIC")
     {
         var s = (Dictionary<string, object>)App.Json.DeserializeObject(File.ReadAllText(Path.Combine(App.Root, "stubs", "partie.json")));
         double k = seconds / Convert.ToDouble(s["duree"]);
