@@ -23,9 +23,10 @@ static class Highlights {
             if (J.Str(e, "me") == "kill") names.Add(J.Str(e, "KillerName"));
             if (J.Str(e, "me") == "death") names.Add(J.Str(e, "VictimName"));
         }
-        var p = J.List(g, "players").OfType<Dictionary<string, object>>()
-            .FirstOrDefault(x => J.Str(x, "championName") == J.Str(g, "champion") || names.Contains(J.Str(x, "summonerName")));
-        foreach (string k in new[] { "summonerName", "riotIdGameName", "riotId" }) names.Add(J.Str(p, k));
+        // Recorder marque la ligne du joueur (me) ; name = Riot ID « Nom#TAG », les événements disent « Nom ».
+        var p = J.List(g, "players").OfType<Dictionary<string, object>>().FirstOrDefault(x => J.Bool(x, "me"));
+        string name = J.Str(p, "name");
+        if (name != null) { names.Add(name); names.Add(name.Split('#')[0]); }
         names.Remove(null);
         return p;
     }

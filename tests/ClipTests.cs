@@ -134,7 +134,7 @@ public class ClipTests
     [Fact]
     public void MomentsAreDetectedAndCutInTheirFormat()
     {
-        var players = new[] { new { championName = "Ahri", summonerName = "Moi", team = "ORDER" }, new { championName = "Zed", summonerName = "Lui", team = "CHAOS" } };
+        var players = new[] { new { name = "Moi#EUW", champion = "Ahri", team = "ORDER", me = true }, new { name = "Lui#EUW", champion = "Zed", team = "CHAOS", me = false } };
         var events = new[] { Ev("ChampionKill", 1, "KillerName", "Moi", "VictimName", "Lui", "me", "kill"),
             Ev("ChampionKill", 20, "KillerName", "Moi", "VictimName", "A", "me", "kill"), Ev("ChampionKill", 21, "KillerName", "Moi", "VictimName", "B", "me", "kill"),
             Ev("Multikill", 21, "KillerName", "Moi", "KillStreak", 2), Ev("ChampionKill", 30, "KillerName", "Lui", "VictimName", "Moi", "me", "death"),
