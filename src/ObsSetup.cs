@@ -78,11 +78,14 @@ static class ObsSetup {
                 Source("game_capture", "Capture du jeu", J.New("capture_mode", "window", "window", LeagueWindow)),
                 Source("monitor_capture", "Capture de l'écran", J.New())
             };
-            if (Settings.Str("audioMode") == "pc") { game.Add("Son du PC"); sources.Add(Source("wasapi_output_capture", "Son du PC", J.New("device_id", "default"))); }
+            // Hors game, pas de fenêtre de jeu à suivre : la scène « Écran » prend tout le son du PC.
+            var screen = new List<string> { "Capture de l'écran", "Son du PC" };
+            sources.Add(Source("wasapi_output_capture", "Son du PC", J.New("device_id", "default")));
+            if (Settings.Str("audioMode") == "pc") game.Add("Son du PC");
             else { game.Add("Son du jeu"); sources.Add(Source("wasapi_process_output_capture", "Son du jeu", J.New("window", LeagueWindow))); }
-            if (Settings.Bool("mic")) { game.Add("Micro"); sources.Add(Source("wasapi_input_capture", "Micro", J.New("device_id", "default"))); }
+            if (Settings.Bool("mic")) { game.Add("Micro"); screen.Add("Micro"); sources.Add(Source("wasapi_input_capture", "Micro", J.New("device_id", "default"))); }
             sources.Add(Scene("Jeu", game.ToArray()));
-            sources.Add(Scene("Écran", "Capture de l'écran"));
+            sources.Add(Scene("Écran", screen.ToArray()));
             File.WriteAllText(Path.Combine(scenes, "Riftplay.json"), J.Write(J.New("name", "Riftplay", "current_scene", "Jeu",
                 "current_program_scene", "Jeu", "scene_order", new object[] { J.New("name", "Jeu"), J.New("name", "Écran") },
                 "sources", sources.ToArray(), "groups", new object[0])), Utf8);

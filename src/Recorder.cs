@@ -166,6 +166,7 @@ class Recorder {
             var o = Obs(true);
             StopScreen();
             o.Try("SetInputSettings", J.New("inputName", Capture, "inputSettings", J.New("capture_mode", "window", "window", window)));
+            o.Try("SetInputSettings", J.New("inputName", "Son du jeu", "inputSettings", J.New("window", window)));
             o.Try("SetCurrentProgramScene", J.New("sceneName", GameScene));
             o.Call("StartRecord");
             lock (Lock) { recording = true; clock = Stopwatch.StartNew(); startGameTime = gameTime + wait.Elapsed.TotalSeconds; }

@@ -139,7 +139,10 @@ public class RecorderTests
             string obs = Path.Combine(app.Data, "_local", "obs");
             string ini = File.ReadAllText(Directory.GetFiles(obs, "basic.ini", SearchOption.AllDirectories).Single());
             Assert.Contains("RecRBTime=60", ini); Assert.Contains("FilePath=" + Path.Combine(app.Data, "videos"), ini);
-            Assert.Contains("Capture du jeu", File.ReadAllText(Directory.GetFiles(obs, "Riftplay.json", SearchOption.AllDirectories).Single()));
+            var scenes = App.Json.DeserializeObject(File.ReadAllText(Directory.GetFiles(obs, "Riftplay.json", SearchOption.AllDirectories).Single()));
+            var items = ((object[])((Dictionary<string, object>)scenes)["sources"]).Cast<Dictionary<string, object>>().Where(x => (string)x["id"] == "scene")
+                .ToDictionary(x => (string)x["name"], x => string.Join(",", ((object[])D(x, "settings")["items"]).Select(i => ((Dictionary<string, object>)i)["name"])));
+            Assert.Equal("Capture du jeu,Son du jeu,Micro", items["Jeu"]); Assert.Equal("Capture de l'écran,Son du PC,Micro", items["Écran"]);
             Assert.Contains("SceneCollection=Riftplay", File.ReadAllText(Directory.GetFiles(obs, "global.ini", SearchOption.AllDirectories).Single()));
 
             app.Post("/api/reglages", new { obsMode = "installe" });
@@ -159,6 +162,12 @@ public class RecorderTests
             var known = ((object[])games["known"]).Cast<Dictionary<string, object>>().ToDictionary(k => (string)k["name"], k => (bool)k["on"]);
             Assert.False(known["Counter-Strike 2"]); Assert.True(known["Valorant"]);
             Assert.Equal("Mon jeu", ((Dictionary<string, object>)((object[])games["custom"]).Single())["name"]);
+            // Icône d'un jeu dont le nom a une espace : demandée avec %20, comme la page.
+            byte[] png = { 0x89, 0x50, 0x4E, 0x47 };
+            Directory.CreateDirectory(Path.Combine(app.Data, "_local", "jeux"));
+            File.WriteAllBytes(Path.Combine(app.Data, "_local", "jeux", "Mon jeu.png"), png);
+            var icon = app.Raw("GET", "/api/jeux/icone/Mon%20jeu", null, null, null);
+            Assert.Equal(200, icon.Item1); Assert.Equal(png, icon.Item2);
 
             app.Post("/api/reglages", new { featScreen = true });
             Assert.True((bool)app.PostJson("/api/ecran/touches", new { pause = true })["ok"]);

@@ -283,7 +283,7 @@ internal static class Program
         if (path == "/api/obs/moteur" && method == "GET") { SendJson(res, 200, ObsEngine.Status()); return; }
         if (path == "/api/jeux" && method == "GET") { SendJson(res, 200, OtherGames.Describe()); return; }
         if (path == "/api/jeux/fenetres" && method == "GET") { SendJson(res, 200, J.New("windows", OtherGames.OpenWindows())); return; }
-        var gameIcon = Regex.Match(path, @"^/api/jeux/icone/([A-Za-z0-9 ._()+\-]{1,80})$");
+        var gameIcon = Regex.Match(path, @"^/api/jeux/icone/([A-Za-z0-9 ._()+%\-]{1,80})$");
         if (gameIcon.Success && method == "GET")
         {
             string file = OtherGames.IconPath(Uri.UnescapeDataString(gameIcon.Groups[1].Value));
