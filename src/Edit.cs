@@ -23,6 +23,16 @@ static class Edit {
             else Program.SendJson(res, 400, J.New("error", error));
             return;
         }
+        // {id, n, title} : le clip renommé.
+        if (path == "/api/edit/titre" && method == "POST") {
+            var o = Program.ReadJson(req);
+            string title = (J.Str(o, "title") ?? "").Trim();
+            if (title == "") { Program.SendJson(res, 400, J.New("error", "Donne un titre au clip.")); return; }
+            var clip = Games.PatchClip(J.Str(o, "id"), (int)J.Num(o, "n", -1), "title", title.Length > 200 ? title.Substring(0, 200) : title);
+            if (clip != null) Program.SendJson(res, 200, clip);
+            else Program.SendJson(res, 404, J.New("error", "Clip introuvable."));
+            return;
+        }
         Program.SendJson(res, 404, J.New("error", "Introuvable"));
     }
 

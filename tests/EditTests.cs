@@ -46,6 +46,22 @@ public class EditTests
     }
 
     [Fact]
+    public void RenameClip()
+    {
+        string data = App.NewDir();
+        App.WriteGame(data, new Dictionary<string, object> { { "id", Id }, { "clips", new[] { new { path = "c.mp4", title = "Clip" } } } });
+        using (var app = new App(data))
+        {
+            Assert.Equal("Double kill", app.PostJson("/api/edit/titre", new { id = Id, n = 0, title = "  Double kill " })["title"]);
+            Assert.Equal("Double kill", ((Dictionary<string, object>)((object[])app.GetJson("/api/partie/" + Id)["clips"])[0])["title"]);
+            var r = app.Post("/api/edit/titre", new { id = Id, n = 0, title = " " });
+            Assert.Equal(400, r.Item1); Assert.Equal("Donne un titre au clip.", App.Parse(r)["error"]);
+            r = app.Post("/api/edit/titre", new { id = Id, n = 1, title = "x" });
+            Assert.Equal(404, r.Item1); Assert.Equal("Clip introuvable.", App.Parse(r)["error"]);
+        }
+    }
+
+    [Fact]
     public void SubtitlesNeedWhisperThenBurnTheTranscript()
     {
         string data = GameWithClip(3);
