@@ -300,6 +300,8 @@ internal sealed class HubWindow : NativeWindow {
             case WM_DESTROY:
                 base.WndProc(ref m);
                 if (bgBrush != IntPtr.Zero) { DeleteObject(bgBrush); bgBrush = IntPtr.Zero; }
+                if (smallIcon != null) smallIcon.Dispose();
+                if (bigIcon != null) bigIcon.Dispose();
                 Application.ExitThread();
                 return;
         }

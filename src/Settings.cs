@@ -124,6 +124,10 @@ internal static class Settings {
         bool screenRelated = changes.Keys.Any(k => k == "featScreen" || k == "featClips" ||
             k == "keyRec" || k == "keyReplay" || k == "replaySeconds" || k == "obsAuto" || k == "obsMode");
         lock (Lock) {
+            // Un réglage refusé annule tout le lot : rien n'est gardé à moitié.
+            var before = new Dictionary<string, object>(data);
+            bool saved = false;
+            try {
             foreach (var ch in changes) {
                 object v = ch.Value;
                 switch (ch.Key) {
@@ -149,7 +153,8 @@ internal static class Settings {
                     if (dir.Length < 3 || !System.IO.Path.IsPathRooted(dir) || dir.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0)
                         return "Dossier des vidéos invalide.";
                     try { Directory.CreateDirectory(dir); } catch (Exception e) { return "Impossible de créer ce dossier : " + e.Message; }
-                    data[ch.Key] = Path.GetFullPath(dir).TrimEnd('\\');
+                    string full = Path.GetFullPath(dir);
+                    data[ch.Key] = full == Path.GetPathRoot(full) ? full : full.TrimEnd('\\');
                     break;
                 }
                 case "cleanupDays": case "seekBack": case "stopDelay": case "obsPort":
@@ -162,7 +167,7 @@ internal static class Settings {
                     if (ch.Key == "themeBlur" && n > 40) return "Flou : 40 au maximum.";
                     if (ch.Key == "themeDim" && n > 95) return "Assombrissement : 95 % au maximum.";
                     if (ch.Key == "highlightsCount" && (n < 1 || n > 6)) return "Moments forts : de 1 à 6 clips.";
-                    if (n < 0 || n > 3650) return "Valeur hors limites pour " + ch.Key + ".";
+                    if (n < 0 || (ch.Key != "obsPort" && n > 3650)) return "Valeur hors limites pour " + ch.Key + ".";
                     data[ch.Key] = (int)Math.Round(n); break;
                 }
                 case "autostart": case "obsAuto": case "obsLaunch": case "mic": case "ffmpegOk":
@@ -214,6 +219,8 @@ internal static class Settings {
                 }
             }
             SaveLocked();
+            saved = true;
+            } finally { if (!saved) data = before; }
         }
         // Démarrage avec Windows : appliqué hors du verrou.
         if (autostart && !Program.TestMode) Setup.ApplyAutostart();

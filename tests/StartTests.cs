@@ -45,6 +45,7 @@ public class StartTests
             Assert.Equal(400, r.Item1);
             Assert.Equal("Réglage inconnu : inconnu", App.Parse(r)["error"]);
             Assert.Equal(60, app.PostJson("/api/reglages", new { fps = 60 })["fps"]);
+            Assert.Equal(4455, app.PostJson("/api/reglages", new { obsPort = 4455 })["obsPort"]);
             Assert.True(app.Quit());
         }
         using (var app = new App(data)) Assert.Equal(60, app.GetJson("/api/reglages")["fps"]);

@@ -150,9 +150,9 @@ static class Setup
             // juste après la fermeture. Les données sont conservées.
             var psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c timeout /t 3 /nobreak >nul & del /f /q \"" + Program.ExePath + "\"")
             { CreateNoWindow = true, UseShellExecute = false };
-            System.Diagnostics.Process.Start(psi);
             MessageBox.Show("Frame est désinstallé.\n\nL'historique de tes games reste dans :\n" + Program.ExeDir,
                 "Frame", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            System.Diagnostics.Process.Start(psi); // lancé une fois le message fermé : l'exe se ferme aussitôt
         }
         catch (Exception ex) { Program.Fail("Désinstallation incomplète :\n" + ex.Message); }
         return 0;

@@ -98,7 +98,8 @@ static class Updates
             string oldPath = Program.ExePath + ".old";
             if (File.Exists(oldPath)) File.Delete(oldPath);
             File.Move(Program.ExePath, oldPath);
-            File.Copy(tmp, Program.ExePath);
+            try { File.Copy(tmp, Program.ExePath); }
+            catch { File.Delete(Program.ExePath); File.Move(oldPath, Program.ExePath); throw; } // l'ancien exe reprend sa place
             File.Delete(tmp);
             string args = (Wv2.WindowOpen ? "" : "--fond ") + "--apres-maj=" + Process.GetCurrentProcess().Id;
             Process.Start(new ProcessStartInfo(Program.ExePath, args) { UseShellExecute = false });

@@ -169,11 +169,11 @@ static class OtherGames
                 IntPtr h = p.MainWindowHandle;
                 if (h == IntPtr.Zero || IsWindowVisible(h) == false) continue;
                 if (NotGames.Contains(exe)) continue;
-                if (seen.Add(exe) == false) continue;   // une entrée par programme
                 if (ValidExe(exe) == false) continue;   // nom sûr, 80 caractères
                 StringBuilder sb = new StringBuilder(256);
                 GetWindowText(h, sb, 256);
                 if (sb.Length == 0) continue;
+                if (seen.Add(exe) == false) continue;   // une entrée par programme
                 SaveIcon(p, exe);
                 list.Add(J.New("exe", exe, "title", sb.ToString(), "watched", watchedExes.Contains(exe)));
             }

@@ -395,7 +395,7 @@ internal static class Program
             case "/api/dossier/choisir":
                 SendJson(res, 200, J.New("path", Desktop.PickFolder(Settings.VideosDir))); return;
             case "/api/ouvrir":
-                SendJson(res, Desktop.Reveal(ReadJson(req)) ? 200 : 404, J.New("ok", true)); return;
+                { bool shown = Desktop.Reveal(ReadJson(req)); SendJson(res, shown ? 200 : 404, J.New("ok", shown)); } return;
             case "/api/ffmpeg/telecharger":
                 Clips.StartDownload();
                 SendJson(res, 200, Clips.Status()); return;
