@@ -181,7 +181,7 @@ static class ObsEngine {
 
     static System.Net.HttpWebRequest Request(string url) {
         var r = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
-        r.UserAgent = "Riftplay/1.12.0";
+        r.UserAgent = "Riftplay/" + Program.Version;
         r.Timeout = 30000; r.ReadWriteTimeout = 120000;
         return r;
     }

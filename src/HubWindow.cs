@@ -152,7 +152,7 @@ internal sealed class HubWindow : NativeWindow {
             SendMessage(Handle, WM_SETICON, (IntPtr)1, bigIcon.Handle);   // ICON_BIG  (barre des tâches)
             SendMessage(Handle, WM_SETICON, IntPtr.Zero, smallIcon.Handle); // ICON_SMALL (coin de la fenêtre)
         } catch { }
-        Desktop.SetWindowAumid(Handle, Program.TestMode ? "FenraTo.Riftplay.Test" : "FenraTo.Riftplay");
+        Desktop.SetWindowAumid(Handle, Program.TestMode ? Wv2.Aumid + ".Test" : Wv2.Aumid);
         SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE | SWP_FRAMECHANGED);
         ShowWindow(Handle, savedMax ? SW_SHOWMAXIMIZED : SW_SHOWNORMAL);
         if (IsIconic(Handle)) ShowWindow(Handle, SW_RESTORE);

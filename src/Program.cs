@@ -84,7 +84,7 @@ internal static class Program
         try { SetProcessDPIAware(); } catch { }
         Wv2.Register();
         Application.EnableVisualStyles();
-        try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)0x3000 | SecurityProtocolType.Tls12; }
+        try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls13 | SecurityProtocolType.Tls12; }
         catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
         ServicePointManager.DefaultConnectionLimit = 16;
 
@@ -191,7 +191,7 @@ internal static class Program
         if (listener == null)
         {
             Log.Write("Aucun port libre.");
-            if (!noWindow) Fail("Impossible de démarrer le serveur local (ports " + basePort + " à " + (basePort + 9) + " occupés).");
+            if (!noWindow) Fail("Impossible de démarrer le serveur local (ports " + basePort + " à " + (basePort + PortCount - 1) + " occupés).");
             return 1;
         }
         new Thread(Serve) { IsBackground = true, Name = "serveur" }.Start();

@@ -120,7 +120,7 @@ static class Speech
                 lock (Lock) phase = "modèle";
                 Fetch(ModelUrl, modelPart, ModelSha);
                 File.Move(modelPart, Model);
-                Log.Write("Modèle ggml-large-v3-turbo-q5_0.bin téléchargé et vérifié.");
+                Log.Write("Modèle " + ModelName + " téléchargé et vérifié.");
             }
             lock (Lock) state = "ok";
         }

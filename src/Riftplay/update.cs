@@ -42,7 +42,7 @@ static class Updates
         lock (Lock) { if (!force && (DateTime.UtcNow - lastCheck).TotalMinutes < 10) return; lastCheck = DateTime.UtcNow; }
         try
         {
-            var d = J.Obj(Get(Settings.Str("updateUrl") ?? "https://updates.example/version.json"));
+            var d = J.Obj(Get(Settings.Str("updateUrl") ?? Settings.DefaultUpdateUrl));
             lock (Lock)
             {
                 latest = d != null && Compare(J.Str(d, "version"), Program.Version) > 0 ? d : null;
@@ -76,7 +76,7 @@ static class Updates
         if (Program.Rec.InGame) { lock (Lock) state = "idle"; return J.New("ok", false, "error", "Une game est en cours : réessaie après."); }
         try
         {
-            var baseUri = new Uri(Settings.Str("updateUrl") ?? "https://updates.example/version.json");
+            var baseUri = new Uri(Settings.Str("updateUrl") ?? Settings.DefaultUpdateUrl);
             var dlUri = new Uri(baseUri, J.Str(upd, "url") ?? "Frame.exe"); // URL relative au version.json
             if (dlUri.Scheme != "https" || dlUri.Host != baseUri.Host) throw new Exception("adresse de téléchargement refusée.");
             string sha = (J.Str(upd, "sha256") ?? "").ToLowerInvariant();
