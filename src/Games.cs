@@ -125,7 +125,7 @@ static class Games {
             "skin", J.Num(g, "skin"), "kda", J.D(g, "kda"),
             "result", J.Str(g, "result"), "resultChecked", J.Bool(g, "resultChecked"),
             // -1 = l'indexation n'a pas encore tourné : sans ça, une game jamais passée par
-            // un MAJ IL affichait "surligné" alors qu'elle n'avait jamais été analysée.
+            // l'indexation affichait "surligné" alors qu'elle n'avait jamais été analysée.
             "highlights", J.Get(g, "highlights") == null ? -1 : J.List(J.D(g, "highlights"), "items").Count,
             "duration", J.Num(g, "duration"),
             "star", J.Bool(g, "star"), "status", J.Str(g, "status"),

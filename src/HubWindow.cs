@@ -60,7 +60,7 @@ internal sealed class HubWindow : NativeWindow {
 
     readonly string url;
     readonly float scale;
-    Microsoft.Web.WebView2.Core.CoreWebView2Controller ctl;
+    CoreWebView2Controller ctl;
     Icon bigIcon, smallIcon;
     IntPtr bgBrush;
     Rectangle normalRect;
@@ -272,7 +272,7 @@ internal sealed class HubWindow : NativeWindow {
                 return;
             case WM_SIZE:
                 base.WndProc(ref m);
-                OnSized((int)(IntPtr)m.WParam);
+                OnSized((int)m.WParam);
                 return;
             case WM_MOVE:
                 base.WndProc(ref m);

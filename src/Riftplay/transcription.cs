@@ -101,7 +101,7 @@ static class Speech
                 }
                 if (url == null || !url.StartsWith("https://github.com/ggml-org/whisper.cpp/releases/download/")) throw new Exception("binaire Windows de whisper.cpp introuvable sur GitHub.");
                 string sha = digest != null && digest.StartsWith("sha256:") ? digest.Substring(7).ToLowerInvariant() : null;
-                if (sha == null || !System.Text.RegularExpressions.Regex.IsMatch(sha, "^[0-9a-f]{64}$")) throw new Exception("empreinte du binaire whisper.cpp absente.");
+                if (sha == null || !Regex.IsMatch(sha, "^[0-9a-f]{64}$")) throw new Exception("empreinte du binaire whisper.cpp absente.");
                 Fetch(url, zipPart, sha);
                 // 2) Extraction de l'exe et des DLL nécessaires.
                 using (var z = new ZipArchive(new FileStream(zipPart, FileMode.Open, FileAccess.Read), ZipArchiveMode.Read))
